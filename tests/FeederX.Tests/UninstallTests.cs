@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace FeederX.Tests
+{
+    /// <summary>
+    /// Uninstall.exe started with ./start, which lays out what the installer leaves, beside a running
+    /// native process named FeederX; the dialog's buttons are clicked.
+    /// </summary>
+    public class UninstallTests : IDisposable
+    {
+        private readonly string home = Path.Combine(Path.GetTempPath(), "feederx-test-" + Guid.NewGuid().ToString("N"));
+        private readonly Process feederX;
+        private readonly Process uninstall;
+
+        public UninstallTests()
+        {
+            Directory.CreateDirectory(Path.Combine(home, "bin"));
+            Desktop.Sh("cp /bin/sleep '" + home + "/bin/FeederX'");
+            feederX = Process.Start(new ProcessStartInfo(Path.Combine(home, "bin", "FeederX"), "600") { UseShellExecute = false });
+            uninstall = Desktop.Start("uninstall", home);
+        }
+
+        public void Dispose()
+        {
+            if (!uninstall.HasExited) uninstall.Kill();
+            if (!feederX.HasExited) feederX.Kill();
+            Desktop.Sh("rm -rf '" + home + "'");
+        }
+
+        /// <summary>The shortcut, the Start-menu folder, the uninstall key and the install folder, where they still are.</summary>
+        private string[] Installed()
+        {
+            return new[]
+            {
+                "Desktop/FeederX.lnk", "FeederX", ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/feederx",
+                "AppData/Local/FeederX"
+            }.Where(p => File.Exists(Path.Combine(home, p)) || Directory.Exists(Path.Combine(home, p))).ToArray();
+        }
+
+        /// <summary>Clicks Yes or No, the buttons left and right of the box's middle.</summary>
+        private void Answer(bool yes)
+        {
+            int[] box = null;
+            Assert.True(Desktop.WaitFor(() => (box = Desktop.Window("Konfirmasi Hapus FeederX")) != null, 30));
+            Desktop.Click(box[0] + box[2] / 2 + (yes ? -44 : 48), box[1] + box[3] - 22);
+        }
+
+        [Fact]
+        public void AnsweredNo_RemovesNothing()
+        {
+            Answer(false);
+            Assert.True(uninstall.WaitForExit(10000));
+            Assert.Equal(4, Installed().Length);
+            Assert.False(feederX.HasExited);
+        }
+
+        [Fact]
+        public void AnsweredYes_RemovesFeederX_AndSaysItIsDone()
+        {
+            Answer(true);
+            int[] done = null;
+            Assert.True(Desktop.WaitFor(() => (done = Desktop.Window("Uninstall Selesai")) != null));
+            Assert.True(Desktop.WaitFor(() => Installed().Length == 0, 10), "left: " + string.Join(", ", Installed()));
+            Assert.True(feederX.HasExited);
+            Desktop.Click(done[0] + done[2] / 2, done[1] + done[3] - 22);
+            Assert.True(uninstall.WaitForExit(10000));
+        }
+    }
+}
