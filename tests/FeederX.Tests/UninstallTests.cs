@@ -69,5 +69,25 @@ namespace FeederX.Tests
             Desktop.Click(done[0] + done[2] / 2, done[1] + done[3] - 22);
             Assert.True(uninstall.WaitForExit(10000));
         }
+
+        [Fact]
+        public void AnsweredYes_WithoutCmd_ShowsTheErrorBox()
+        {
+            Answer(false);
+            Assert.True(uninstall.WaitForExit(10000));
+            // Run again from the same install, but without stubs/ on PATH, so cmd.exe cannot start.
+            var psi = new ProcessStartInfo("mono", Path.Combine(home, "AppData", "Local", "FeederX", "Uninstall.exe"))
+            {
+                UseShellExecute = false, WorkingDirectory = home
+            };
+            psi.EnvironmentVariables["HOME"] = home;
+            using (Process again = Process.Start(psi))
+            {
+                Answer(true);
+                Assert.True(Desktop.WaitFor(() => Desktop.Window("Error") != null));
+                again.Kill();
+            }
+            Assert.Equal(new[] { "AppData/Local/FeederX" }, Installed());
+        }
     }
 }
