@@ -76,7 +76,7 @@ namespace FeederX.Tests
         {
             var psi = new ProcessStartInfo("node", Path.Combine(Desktop.Root, "stubs", "standalone-server.cjs")) { UseShellExecute = false };
             psi.EnvironmentVariables["PORT"] = "5000";
-            using (Process own = Process.Start(psi))
+            using (Process.Start(psi))
             {
                 Assert.True(Desktop.WaitFor(() => Desktop.Get(ConfigUrl) != null));
                 Start();
