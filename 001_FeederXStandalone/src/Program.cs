@@ -272,7 +272,8 @@ namespace FeederXStandalone
             }
             catch
             {
-                Process.Start(appUrl);
+                try { Process.Start(appUrl); }
+                catch { }
             }
         }
 
@@ -359,7 +360,11 @@ namespace FeederXStandalone
                     Process.Start(url);
                 }
             }
-            catch { Process.Start(url); }
+            catch
+            {
+                try { Process.Start(url); }
+                catch { }
+            }
         }
 
         private static void ExitApplication()

@@ -66,11 +66,11 @@ namespace FeederXUninstall
                 psi.Arguments = "/C ping 127.0.0.1 -n 2 > nul & rmdir /S /Q \"" + installDir + "\"";
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 psi.CreateNoWindow = true;
-                Process.Start(psi);
 
-                // Success is reported once the command has started, not once the folder has been
-                // deleted.
+                // Success is reported before the command starts, so the open dialog does not keep
+                // Uninstall.exe running past the delay; the folder is deleted after this process exits.
                 MessageBox.Show("FeederX Engine telah berhasil dihapus dari komputer Anda.", "Uninstall Selesai", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Process.Start(psi);
             }
             catch (Exception ex)
             {

@@ -49,6 +49,14 @@ namespace FeederX.Tests
             Desktop.Click(box[0] + box[2] / 2 + (yes ? -44 : 48), box[1] + box[3] - 22);
         }
 
+        /// <summary>Waits for the message box with this caption and clicks its OK button.</summary>
+        private void Close(string caption)
+        {
+            int[] box = null;
+            Assert.True(Desktop.WaitFor(() => (box = Desktop.Window(caption)) != null));
+            Desktop.Click(box[0] + box[2] / 2, box[1] + box[3] - 22);
+        }
+
         [Fact]
         public void AnsweredNo_RemovesNothing()
         {
@@ -62,12 +70,14 @@ namespace FeederX.Tests
         public void AnsweredYes_RemovesFeederX_AndSaysItIsDone()
         {
             Answer(true);
-            int[] done = null;
-            Assert.True(Desktop.WaitFor(() => (done = Desktop.Window("Uninstall Selesai")) != null));
-            Assert.True(Desktop.WaitFor(() => Installed().Length == 0, 10), "left: " + string.Join(", ", Installed()));
+            Assert.True(Desktop.WaitFor(() => Desktop.Window("Uninstall Selesai") != null));
+            // The install folder holds the running Uninstall.exe, so it stays while the box is read.
+            System.Threading.Thread.Sleep(3000);
+            Assert.Equal(new[] { "AppData/Local/FeederX" }, Installed());
             Assert.True(feederX.HasExited);
-            Desktop.Click(done[0] + done[2] / 2, done[1] + done[3] - 22);
+            Close("Uninstall Selesai");
             Assert.True(uninstall.WaitForExit(10000));
+            Assert.True(Desktop.WaitFor(() => Installed().Length == 0, 10), "left: " + string.Join(", ", Installed()));
         }
 
         [Fact]
@@ -84,6 +94,7 @@ namespace FeederX.Tests
             using (Process again = Process.Start(psi))
             {
                 Answer(true);
+                Close("Uninstall Selesai");
                 Assert.True(Desktop.WaitFor(() => Desktop.Window("Error") != null));
                 again.Kill();
             }
