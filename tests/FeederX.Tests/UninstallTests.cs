@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace FeederX.Tests
@@ -72,7 +73,7 @@ namespace FeederX.Tests
             Answer(true);
             Assert.True(Desktop.WaitFor(() => Desktop.Window("Uninstall Selesai") != null));
             // The install folder holds the running Uninstall.exe, so it stays while the box is read.
-            System.Threading.Thread.Sleep(3000);
+            Thread.Sleep(3000);
             Assert.Equal(new[] { "AppData/Local/FeederX" }, Installed());
             Assert.True(feederX.HasExited);
             Close("Uninstall Selesai");
